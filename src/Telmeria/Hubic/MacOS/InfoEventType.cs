@@ -1,0 +1,10 @@
+namespace Telmeria.Hubic.MacOS
+{
+    public enum InfoEventType
+    {
+        Unknown = 0,
+        Info,
+        Warning,
+        Error
+    }
+}
