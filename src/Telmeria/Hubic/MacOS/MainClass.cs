@@ -4,7 +4,6 @@ using System.Timers;
 using System.Security.Authentication;
 using System.Security.Principal;
 
-using Telmeria.Hubic.Sync.CommandLine;
 
 namespace Telmeria.Hubic.MacOS
 {

@@ -2,10 +2,7 @@ using System;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
 
-using Gears.Events;
 
-using Telmeria.Hubic.Core.MacOSX;
-using Telmeria.Hubic.Sync.CommandLine;
 
 namespace Telmeria.Hubic.MacOS
 {

@@ -355,9 +355,10 @@ namespace Telmeria.Hubic.MacOS
 
         void Initialize ()
         {
-            // The delegate is built here but attached in WindowDidLoad, once the window has
-            // loaded.
+            // Reading Window loads the nib and runs WindowDidLoad before the delegate exists, so it
+            // is attached here once built.
             windowDelegate = new MainWindowDelegate (Window);
+            Window.Delegate = windowDelegate;
             
             alert = new NSAlert ();
 
@@ -1079,7 +1080,7 @@ namespace Telmeria.Hubic.MacOS
         [Action("chooseSyncFolder:")]
         private void chooseSyncFolder (NSButton sender) {
             chooseDirectoryPanel.BeginSheet (Window, delegate (int result) {
-                if (result == (int)NSPanelButtonType.OK) {
+                if (result == (int)NSPanelButtonType.Ok) {
                     NSUrl[] urls = chooseDirectoryPanel.Urls;
 
                     // The panel disallows multiple selection, but the count is still checked, and

@@ -448,7 +448,7 @@ namespace Telmeria.Hubic.MacOS
 			if (currentQuota != null) {
 				// Unlimited accounts show only the used amount; limited accounts show used and
 				// total in the same message.
-				if (currentQuota.Account == QuotaEventArgs.AccountType.UNLIMITED) {
+				if (currentQuota.Account == QuotaEventArgs.AccountType.Unlimited) {
 					accountSettingsStatusValue.SetValueForKey ((NSString)(String.Format (Translations.ACCOUNT_QUOTA_UNLIMITED, 
                         Measure.GetHumanFriendlyValue (currentQuota.Used))), new NSString ("StringValue"));
 				} else {

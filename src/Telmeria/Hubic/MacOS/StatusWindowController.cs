@@ -300,10 +300,9 @@ namespace Telmeria.Hubic.MacOS
         {
             switch (state)
             {
-                case StateManager.State.STARTING:
-                case StateManager.State.STOPPING:
-                case StateManager.State.STOPPED:
-                case StateManager.State.PAUSED:
+                case StateManager.State.NotConnected:
+                case StateManager.State.ConnectionInProgress:
+                case StateManager.State.Paused:
                     StopRefreshing();
                     RefreshIndexingComponent(false);
                     RefreshDownloadComponent(false);
@@ -311,7 +310,8 @@ namespace Telmeria.Hubic.MacOS
                     RefreshMiscComponent(false);
                     break;
 
-                case StateManager.State.SERVICE_RUNNING:
+                case StateManager.State.Idle:
+                case StateManager.State.SynchronizationInProgress:
                     StartRefreshing();
                     RefreshStatus();
                     break;

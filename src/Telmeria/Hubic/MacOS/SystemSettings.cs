@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using MonoMac.AppKit;
 using MonoMac.Foundation;
-using MonoMac.OpenDirectory;
 using System.Drawing;
 
 namespace Telmeria.Hubic.MacOS

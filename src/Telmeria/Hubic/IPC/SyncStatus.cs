@@ -1,0 +1,4 @@
+namespace Telmeria.Hubic.IPC
+{
+    public enum SyncStatus { UNKNOWN, SYNCHRONIZED, UNSYNCHRONIZED, ERROR }
+}

@@ -1,0 +1,7 @@
+namespace Telmeria.Hubic.Sync
+{
+    public interface IContainer
+    {
+        string Name { get; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Telmeria.Hubic.Sync
+{
+    public class InitializationDoneEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Telmeria.Utility
+{
+    public interface ILogger
+    {
+        void Write(LogLevel level, string message);
+    }
+}

@@ -1,0 +1,13 @@
+namespace Telmeria.Utility
+{
+    public enum LogLevel
+    {
+        All,
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal,
+        Off
+    }
+}
