@@ -109,7 +109,8 @@ namespace MonoMac.AppKit
         public event EventHandler Changed;
         public string StringValue { get; set; } = "";
         public int IntegerValue => int.TryParse(StringValue, out int i) ? i : 0;
-        public NSCell Cell { get; } = new NSCell();
+        public NSCell Cell { get; }
+        public NSTextField() { Cell = new NSCell { textField = this }; }
         public bool AllowsEditingTextAttributes { get; set; }
         public bool Selectable { get; set; }
 
@@ -235,7 +236,14 @@ namespace MonoMac.AppKit
         public virtual NSCellStateValue State { get; set; }
         public NSObject Target { get; set; }
         public Selector Action { get; set; }
-        public NSAttributedString AttributedStringValue { get; set; }
+        internal NSTextField textField;
+        private NSAttributedString attributed;
+        // A text field's cell holds the field's text: setting it shows on the field.
+        public NSAttributedString AttributedStringValue
+        {
+            get => attributed;
+            set { attributed = value; if (textField != null) textField.StringValue = value.Value; }
+        }
     }
 
     public class NSButtonCell : NSCell

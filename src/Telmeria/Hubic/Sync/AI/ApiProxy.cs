@@ -53,7 +53,8 @@ namespace Telmeria.Hubic.Sync.AI
 
         public SynchronizationStatus GetSynchronizationStatus()
         {
-            return synchronizer.Status;
+            // Counters of the running pass; none while idle.
+            return running ? synchronizer.Status : new SynchronizationStatus();
         }
 
         private static long Period()
