@@ -355,8 +355,20 @@ namespace MonoMac.AppKit
         internal static NSStatusItem Last;
         NSMenu menu;
 
+        NSImage image;
+
         public bool HighlightMode { get; set; }
-        public NSImage Image { get; set; }
+
+        public NSImage Image
+        {
+            get => image;
+            set
+            {
+                if (value?.Name != image?.Name)
+                    Nib.Print("status icon: " + value?.Name);
+                image = value;
+            }
+        }
 
         public NSMenu Menu
         {
@@ -396,11 +408,12 @@ namespace MonoMac.AppKit
         public NSImage(SizeF size) { Size = size; }
 
         public SizeF Size { get; }
+        internal string Name { get; private set; }
 
         public static NSImage ImageNamed(string name)
         {
             string p = new[] { "", ".png", ".icns", ".tiff" }.Select(e => NSBundle.Resource(name + e)).FirstOrDefault(File.Exists);
-            return p == null ? null : new NSImage(NSData.FromFile(p));
+            return p == null ? null : new NSImage(NSData.FromFile(p)) { Name = name };
         }
 
         public NSData AsTiff() => new NSData(bytes);

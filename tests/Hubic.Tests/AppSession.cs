@@ -132,6 +132,13 @@ namespace Hubic.Tests
             Thread.Sleep(1000);
         }
 
+        /// <summary>Waits for a pass: the status icon animates, then rests.</summary>
+        public void WaitForPass()
+        {
+            Expect("status icon: status_icon_synced1.status.png");
+            Expect("status icon: status_icon.status.png", 60);
+        }
+
         public void Do(string command)
         {
             app.StandardInput.WriteLine(command);

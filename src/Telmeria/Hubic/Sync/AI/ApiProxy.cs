@@ -28,7 +28,7 @@ namespace Telmeria.Hubic.Sync.AI
             Stop();
             stopped = false;
             period = Period();
-            timer = new Timer(_ => Request(false), null, 0, period);
+            timer = new Timer(_ => Request(), null, 0, period);
             GlobalOptions.Instance.Changed += OptionsChanged;
         }
 
@@ -42,13 +42,13 @@ namespace Telmeria.Hubic.Sync.AI
 
         public void SynchronizeNow()
         {
-            Request(false);
+            Request();
         }
 
         public void QueueEverything(int ms)
         {
             queueTimer?.Dispose();
-            queueTimer = new Timer(_ => Request(true), null, ms, Timeout.Infinite);
+            queueTimer = new Timer(_ => Request(), null, ms, Timeout.Infinite);
         }
 
         public SynchronizationStatus GetSynchronizationStatus()
@@ -71,8 +71,8 @@ namespace Telmeria.Hubic.Sync.AI
             }
         }
 
-        /// <summary>A queued request made while a pass runs is run right after it.</summary>
-        private void Request(bool queued)
+        /// <summary>A request made while a pass runs is run right after it.</summary>
+        private void Request()
         {
             lock (this)
             {
@@ -82,7 +82,7 @@ namespace Telmeria.Hubic.Sync.AI
                 }
                 if (running)
                 {
-                    pending |= queued;
+                    pending = true;
                     return;
                 }
                 running = true;
