@@ -168,7 +168,7 @@ namespace Hubic.Tests
                 s.Do("menu");
                 string menu = s.Expect("menu Connected:");
                 Assert.Contains("2 KB used of 1 GB", menu);
-                Assert.False(s.Printed("window shown: CloudStore"));
+                Assert.Equal(0, s.Count("window shown: CloudStore"));
                 s.Do("click disconnectionMenuItem");
                 s.Expect("status menu: Disconnected");
                 Assert.Contains("\"IsConnected\":false", File.ReadAllText(Path.Combine(s.ConfDir, "account.json")));

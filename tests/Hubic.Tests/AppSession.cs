@@ -178,11 +178,11 @@ namespace Hubic.Tests
             return line.Substring(line.IndexOf(" = ") + 3);
         }
 
-        public bool Printed(string text)
+        public int Count(string text)
         {
             lock (lines)
             {
-                return lines.Any(l => l.Contains(text));
+                return lines.Count(l => l.Contains(text));
             }
         }
 
