@@ -41,7 +41,7 @@ namespace Hubic.Tests
 
         public static string NewFolder()
         {
-            string path = Path.Combine(Path.GetTempPath(), "hubic-tests", Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(Path.GetTempPath(), "cloudstore-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
         }
