@@ -164,22 +164,37 @@ namespace Hubic.Tests
             Assert.Null(Local("case.txt"));
         }
 
-        [Fact]
-        public void FoldersLeftOutBySelectiveSyncAreSkippedBothWays()
+        private static void Tick(string folderName, bool activated)
         {
-            Put("keep/a.txt", "a");
-            Put("skip/b.txt", "b");
-            SelectiveSyncViewModel model = new SelectiveSyncViewModel(Model.Instance.PathController.GetSynchronizedDirByName("default"), folder);
+            SelectiveSyncViewModel model = new SelectiveSyncViewModel(Model.Instance.PathController.GetSynchronizedDirByName("default"), null);
             SyncJobTests.WaitFor(() => model.HasFinishedListing, "listing");
-            model.SynchronizationTree[0].Children.Single(f => f.Path == "skip").Activated = false;
+            model.SynchronizationTree[0].Children.Single(f => f.Path == folderName).Activated = activated;
             model.Apply();
             Assert.True(model.HasChanged);
             model.Save();
-            Local("skip/c.txt", "c");
+        }
+
+        [Fact]
+        public void FoldersLeftOutBySelectiveSyncAreSkippedBothWaysThenCopiedWhenTickedAgain()
+        {
+            Put("keep/a.txt", "a");
+            Put("skip/b.txt", "b");
             Pass();
-            Assert.Equal("a", Local("keep/a.txt"));
-            Assert.Null(Local("skip/b.txt"));
+            Tick("skip", false);
+            Directory.Delete(Path.Combine(folder, "skip"), true);
+            Local("skip/c.txt", "c");
+            Put("skip/d.txt", "d");
+            Pass();
+            Assert.Equal("b", Remote("skip/b.txt"));
             Assert.Null(Remote("skip/c.txt"));
+            Assert.Null(Local("skip/d.txt"));
+
+            Tick("skip", true);
+            Pass();
+            Assert.Equal("b", Local("skip/b.txt"));
+            Assert.Equal("b", Remote("skip/b.txt"));
+            Assert.Equal("c", Remote("skip/c.txt"));
+            Assert.Equal("a", Local("keep/a.txt"));
         }
 
         [Fact]

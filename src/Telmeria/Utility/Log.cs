@@ -17,7 +17,6 @@ namespace Telmeria.Utility
             }
         }
 
-        public void Debug(string format, params object[] args) { Write(LogLevel.Debug, format, args); }
         public void Info(string format, params object[] args) { Write(LogLevel.Info, format, args); }
         public void Warn(string format, params object[] args) { Write(LogLevel.Warn, format, args); }
         public void Error(string format, params object[] args) { Write(LogLevel.Error, format, args); }

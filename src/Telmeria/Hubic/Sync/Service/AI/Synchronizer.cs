@@ -102,6 +102,8 @@ namespace Telmeria.Hubic.Sync.Service.AI
             index = FileIndex.Get(dir.Name);
             index.Bind(root, Model.Instance.Option.Identifiers?.Login);
             lastLeftOut = index.ResetLeftOut();
+            // Excluded folders leave the index, so that ticking them again copies their files instead of deleting them.
+            index.Paths().Where(IsExcluded).ToList().ForEach(index.Remove);
             local = new Dictionary<string, FileState>();
             ListLocal(root, "");
             remote = client.ListFiles().Where(f => !IsExcluded(f.Path)).ToDictionary(f => f.Path, f => new FileState { Size = f.Size, Md5 = f.Md5 });
@@ -176,8 +178,6 @@ namespace Telmeria.Hubic.Sync.Service.AI
 
             Status.TotalUploads = uploads.Count;
             Status.TotalBytesToUpload = uploads.Sum(p => local[p].Size);
-            Status.TotalDownloads = downloads.Count;
-            Status.TotalBytesToDownload = downloads.Sum(p => remote[p].Size);
             Status.TotalMiscOperations = localDeletions.Count + remoteDeletions.Count;
             foreach (string path in uploads)
             {
@@ -190,12 +190,15 @@ namespace Telmeria.Hubic.Sync.Service.AI
                     Status.BytesUploaded += data.Length;
                 });
             }
-            if (Status.TotalBytesToDownload > new DriveInfo(Path.GetFullPath(root)).AvailableFreeSpace)
+            long needed = downloads.Sum(p => remote[p].Size);
+            if (needed > new DriveInfo(Path.GetFullPath(root)).AvailableFreeSpace)
             {
-                Raise(eStatus.DiskSpaceFailed, Item(""), Status.TotalBytesToDownload);
+                Raise(eStatus.DiskSpaceFailed, Item(""), needed);
                 downloads.ForEach(p => index.LeaveOut(p));
                 downloads.Clear();
             }
+            Status.TotalDownloads = downloads.Count;
+            Status.TotalBytesToDownload = downloads.Sum(p => remote[p].Size);
             foreach (string path in downloads)
             {
                 Do(path, () =>
@@ -287,9 +290,17 @@ namespace Telmeria.Hubic.Sync.Service.AI
         {
             foreach (string file in Directory.GetFiles(folder))
             {
-                using (FileStream stream = File.OpenRead(file))
+                try
                 {
-                    local[prefix + Path.GetFileName(file)] = new FileState { Size = stream.Length, Md5 = FileIndex.Hash(stream) };
+                    using (FileStream stream = File.OpenRead(file))
+                    {
+                        local[prefix + Path.GetFileName(file)] = new FileState { Size = stream.Length, Md5 = FileIndex.Hash(stream) };
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    // An unreadable file (a dangling link, no permission) is left out, not taken as deleted.
+                    index.LeaveOut(prefix + Path.GetFileName(file));
                 }
             }
             foreach (string sub in Directory.GetDirectories(folder))
