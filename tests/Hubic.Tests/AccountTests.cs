@@ -147,6 +147,7 @@ namespace Hubic.Tests
                 Assert.Equal("CloudStore v1.0.1", s.Show("aboutVersionLabel"));
                 Assert.Contains("CloudStore", s.Show("aboutCopyrightLabel"));
                 Assert.Contains("Terms and conditions", s.Show("aboutLegalMentionsLabel"));
+                Assert.Matches("(?s)Copyright.*Growl.*BSD.*Apache Thrift.*Apache License", s.Show("aboutLicencesTextView"));
             }
         }
 
