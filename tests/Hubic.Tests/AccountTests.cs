@@ -131,7 +131,7 @@ namespace Hubic.Tests
                 s.Do("alert 0");
                 s.Expect("status menu: Disconnected");
                 s.Expect("window closed: CloudStore");
-                Assert.Contains("\"IsConnected\":false", File.ReadAllText(Path.Combine(s.ConfDir, "account.json")));
+                SyncJobTests.WaitFor(() => File.ReadAllText(Path.Combine(s.ConfDir, "account.json")).Contains("\"IsConnected\":false"), "sign-out saved");
             }
         }
 
