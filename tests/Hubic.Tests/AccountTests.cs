@@ -1,5 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
 using Thrift.Protocol;
 using Thrift.Transport;
 using Xunit;
@@ -112,6 +116,49 @@ namespace Hubic.Tests
                 s.Expect("status menu: Connected");
                 s.Expect("view shown: createdAccountView");
                 Assert.Single(Directory.GetFiles(Path.Combine(s.Data, "mails"), "*-activation-bob@example.com.txt"));
+            }
+        }
+
+        [Fact]
+        public void WizardOutlivesAServerAddressThatAnswersAWebPage()
+        {
+            using (AppSession s = new AppSession())
+            using (HttpListener portal = new HttpListener())
+            using (ManualResetEvent manifestAnswered = new ManualResetEvent(false))
+            {
+                string url = "http://127.0.0.1:" + AppSession.FreePort() + "/";
+                portal.Prefixes.Add(url);
+                portal.Start();
+                new Thread(() => {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = portal.GetContext();
+                            byte[] page = Encoding.UTF8.GetBytes("<html>Sign in to the network</html>");
+                            context.Response.OutputStream.Write(page, 0, page.Length);
+                            context.Response.Close();
+                            if (context.Request.Url.AbsolutePath.EndsWith("/slideshow/manifest"))
+                            {
+                                manifestAnswered.Set();
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+                File.WriteAllText(Path.Combine(s.ConfDir, "options.json"), "{\"serverUrl\":\"" + url + "\"}");
+                s.Start();
+                s.Expect("window shown: CloudStore");
+                s.Do("click introNoAccountButton");
+                s.Do("click introNextStepButton");
+                s.Expect("view shown: createAccountView");
+                s.Do("click createAccountHubicTermsButton");
+                s.Expect("text: The server could not be reached");
+                Assert.True(manifestAnswered.WaitOne(20000), "the slideshow asked for no manifest");
+                s.Settle();
+                Assert.EndsWith("(disabled)", s.Show("createAccountHubicTermsAcceptButton"));
             }
         }
 

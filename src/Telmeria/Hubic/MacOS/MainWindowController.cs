@@ -915,15 +915,22 @@ namespace Telmeria.Hubic.MacOS
             var region = countries[createAccountCountryButton.TitleOfSelectedItem];
             Thread t = new Thread(() => {
                 using (NSAutoreleasePool p = new NSAutoreleasePool()) {
-                    // Several agreements are joined with a dashed separator between them. Two
-                    // agreements "A" and "B" become "A", a blank line, a dashed line, a blank
-                    // line, then "B".
-                    string terms = string.Join("\n\n ------------ \n\n", Model.Instance.AccountHandler.GetHubicAgreements(region).Select(a => a.Text));
-                    NSAttributedString termsString = new NSAttributedString (terms);
-                    InvokeOnMainThread (delegate (){
-                        createAccountHubicTermsContent.TextStorage.SetString (termsString);
-                        createAccountHubicTermsAcceptButton.Enabled = true;
-                    });
+                    try {
+                        // Several agreements are joined with a dashed separator between them. Two
+                        // agreements "A" and "B" become "A", a blank line, a dashed line, a blank
+                        // line, then "B".
+                        string terms = string.Join("\n\n ------------ \n\n", Model.Instance.AccountHandler.GetHubicAgreements(region).Select(a => a.Text));
+                        NSAttributedString termsString = new NSAttributedString (terms);
+                        InvokeOnMainThread (delegate (){
+                            createAccountHubicTermsContent.TextStorage.SetString (termsString);
+                            createAccountHubicTermsAcceptButton.Enabled = true;
+                        });
+                    } catch (Exception) {
+                        // Terms that can't be fetched show the connection error in their place; Accept stays disabled.
+                        InvokeOnMainThread (delegate (){
+                            createAccountHubicTermsContent.TextStorage.SetString (new NSAttributedString (Translations.CONNECTION_ERROR));
+                        });
+                    }
                 }
             });
             t.Start ();

@@ -186,10 +186,12 @@ namespace Telmeria.Hubic.MacOS
 			
 			// Handle event 
 			Model.Instance.QuotaEvent += delegate {
-				// The handler is never removed, so the model keeps this controller reachable; it
-				// calls updateAccountUI, which writes to outlets that are null until the nib
-				// loads.
-				updateAccountUI ();
+				// The handler is never removed, so the model keeps this controller reachable. It
+				// runs on the main thread, after the action that built this controller has loaded
+				// the nib whose outlets updateAccountUI writes to.
+				InvokeOnMainThread (delegate {
+					updateAccountUI ();
+				});
 			};
 		}
 

@@ -113,41 +113,48 @@ namespace Telmeria.Hubic.MacOS
 			
 			// Parse manifest and fill images array
 			NSThread.Start (() => {
-				SlideshowManifest manifest = SlideshowManifest.Fetch(Model.Instance.AccountHandler.GetSlideshowUrl(CultureInfo.CurrentCulture));
+				// A manifest that can't be read leaves the slideshow empty; initializing ends all the same.
+				try
+				{
+					SlideshowManifest manifest = SlideshowManifest.Fetch(Model.Instance.AccountHandler.GetSlideshowUrl(CultureInfo.CurrentCulture));
 			
-				images = new SlideshowImage[manifest.Images.Count];
+					images = new SlideshowImage[manifest.Images.Count];
 				
-				int n = 0;
-				foreach (SlideshowImage image in manifest.Images)
-				{
-					images[n++] = image;
-				}
+					int n = 0;
+					foreach (SlideshowImage image in manifest.Images)
+					{
+						images[n++] = image;
+					}
 				
-				// Download all images
-				NSData[] imageData = new NSData[images.Length];
-				
-				for (int i = 0 ; i < images.Length ; i++)
-				{
-					NSUrl u = new NSUrl(images[i].Url);
-					imageData[i] = NSData.FromUrl(u);
-					u.Dispose();
-				}
-
-				InvokeOnMainThread(() => {
-					float contentWidth = getContentWidth();
-					float contentHeight = getContentHeight();
-				
-					scrollView.DocumentView = new NSView(new RectangleF(0, 0, contentWidth * images.Length, contentHeight));
+					// Download all images
+					NSData[] imageData = new NSData[images.Length];
 				
 					for (int i = 0 ; i < images.Length ; i++)
 					{
-						NSImageView imageView = new NSImageView(new RectangleF(i * contentWidth, 0, contentWidth, contentHeight));
-						imageView.ImageScaling = NSImageScale.ProportionallyUpOrDown;
-						imageView.Image = new NSImage(imageData[i]);
-						((NSView)scrollView.DocumentView).AddSubview(imageView);
-						imageView.Dispose();
+						NSUrl u = new NSUrl(images[i].Url);
+						imageData[i] = NSData.FromUrl(u);
+						u.Dispose();
 					}
-				});
+
+					InvokeOnMainThread(() => {
+						float contentWidth = getContentWidth();
+						float contentHeight = getContentHeight();
+				
+						scrollView.DocumentView = new NSView(new RectangleF(0, 0, contentWidth * images.Length, contentHeight));
+				
+						for (int i = 0 ; i < images.Length ; i++)
+						{
+							NSImageView imageView = new NSImageView(new RectangleF(i * contentWidth, 0, contentWidth, contentHeight));
+							imageView.ImageScaling = NSImageScale.ProportionallyUpOrDown;
+							imageView.Image = new NSImage(imageData[i]);
+							((NSView)scrollView.DocumentView).AddSubview(imageView);
+							imageView.Dispose();
+						}
+					});
+				}
+				catch (Exception)
+				{
+				}
 				
 				InvokeOnMainThread(() => {
 					isInitializing = false;
