@@ -94,11 +94,12 @@ namespace MonoMac.AppKit
 
         public void AddItems(string[] itemTitles) => items.AddRange(itemTitles);
 
+        // As Cocoa's pop-up: a title that no item has is added as a new item, and selected.
         public void SetTitle(string aString)
         {
-            int i = items.IndexOf(aString);
-            if (i >= 0)
-                selected = i;
+            if (!items.Contains(aString))
+                items.Add(aString);
+            selected = items.IndexOf(aString);
         }
 
         public string TitleOfSelectedItem => selected < items.Count ? items[selected] : null;

@@ -103,6 +103,9 @@ namespace Hubic.Tests
                 s.Do("type createAccountLastNameField Ray");
                 s.Do("type createAccountEmailField ann@example.com");
                 s.Do("type createAccountPasswordField secret2");
+                s.Do("click createAccountHubicTermsButton");
+                s.Expect("text: CloudStore terms of use");
+                s.Do("click createAccountHubicTermsCloseButton");
                 s.Do("select createAccountCountryButton France");
                 s.Do("click createAccountHubicTermsButton");
                 s.Expect("text: French terms");

@@ -74,6 +74,8 @@ namespace Hubic.Tests
                 RedirectStandardError = true
             };
             info.EnvironmentVariables["HOME"] = Home;
+            // A locale with no region: the user's region is none of the countries the wizard offers.
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
             cursor = 0;
             lock (lines)
             {

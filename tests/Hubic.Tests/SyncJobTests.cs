@@ -107,13 +107,20 @@ namespace Hubic.Tests
                 HubicClient client = s.NewAccount("ann@example.com");
                 client.Upload("a.txt", new byte[3000]);
                 client.Upload("docs/b.txt", new byte[1]);
+                string folder = AppSession.NewFolder();
                 s.Start();
-                s.SignInWithFolder("ann@example.com", AppSession.NewFolder());
+                s.SignInWithFolder("ann@example.com", folder);
                 s.WaitForPass();
                 s.Do("click settingsMenuItem");
                 s.Expect("window shown: Settings");
                 Assert.Equal("ann@example.com", s.Show("accountSettingsAccountValue"));
                 Assert.Equal("2.9 KB used of 1 GB", s.Show("accountSettingsStatusValue"));
+
+                s.Do("click accountSettingsSyncedFolderButton");
+                s.Do("pick " + Path.Combine(folder, "a.txt", "sub"));
+                s.Expect("sheet: The settings could not be saved");
+                s.Do("alert 0");
+                Assert.Equal(folder, s.Show("accountSettingsSyncedFolderField"));
 
                 string other = AppSession.NewFolder();
                 s.Do("click accountSettingsSyncedFolderButton");
@@ -123,6 +130,10 @@ namespace Hubic.Tests
                 WaitFor(() => File.Exists(Path.Combine(other, "a.txt")), "pass into the new folder");
 
                 s.Do("type accountSettingsTimeIntervalField 12");
+                Assert.Equal("12 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
+                Assert.Equal("12", s.Show("accountSettingsTimeIntervalSlider"));
+                s.Do("type accountSettingsTimeIntervalField -5");
+                Assert.Equal("0 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
                 s.Do("type accountSettingsTimeIntervalSlider 30");
                 Assert.Equal("30 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
                 s.Do("click advancedSettingsToolbarButton");

@@ -493,13 +493,14 @@ namespace Telmeria.Hubic.MacOS
 		{
 			try
 			{
-				Thrift.Transport.TTransport transport = new Thrift.Transport.TSocket("localhost", 7912);
-				Thrift.Protocol.TProtocol protocol = new Thrift.Protocol.TBinaryProtocol(transport);
-				HubiCFinder.Client hubicFinderClient = new HubiCFinder.Client(protocol);
-				transport.Open();
-				hubicFinderClient.refreshIconAtPath(path);
-				transport.Close();
-				transport.Dispose();
+				using (Thrift.Transport.TTransport transport = new Thrift.Transport.TSocket("localhost", 7912))
+				{
+					Thrift.Protocol.TProtocol protocol = new Thrift.Protocol.TBinaryProtocol(transport);
+					HubiCFinder.Client hubicFinderClient = new HubiCFinder.Client(protocol);
+					transport.Open();
+					hubicFinderClient.refreshIconAtPath(path);
+					transport.Close();
+				}
 			}
 			catch (System.Net.Sockets.SocketException sex)
 			{

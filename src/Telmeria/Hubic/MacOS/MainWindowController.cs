@@ -719,9 +719,11 @@ namespace Telmeria.Hubic.MacOS
                 createAccountFirstNameField.SetValueForKey ((NSString)"", new NSString ("StringValue"));
                 createAccountLastNameField.SetValueForKey ((NSString)"", new NSString ("StringValue"));
                 createAccountPasswordField.SetValueForKey ((NSString)"", new NSString ("StringValue"));
-                // The popup is preset to the user's own region by display name. That name is also
-                // the key later looked up in countries.
-                createAccountCountryButton.SetTitle (RegionInfo.CurrentRegion.DisplayName);
+                // The popup is preset to the user's own region by display name when that region is
+                // one of the countries, since that name is also the key later looked up in countries.
+                if (countries.ContainsKey (RegionInfo.CurrentRegion.DisplayName)) {
+                    createAccountCountryButton.SetTitle (RegionInfo.CurrentRegion.DisplayName);
+                }
                 createAccountHubicTermsCheck.State = NSCellStateValue.Off;
 
                 syncFolderClassicConfigurationButton.State = NSCellStateValue.On;

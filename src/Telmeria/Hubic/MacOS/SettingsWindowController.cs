@@ -29,6 +29,9 @@ namespace Telmeria.Hubic.MacOS
 		
 		// Toolbar delegate
 		private SettingsWindowToolbarDelegate toolbarDelegate;
+		
+		// Quota handler, removed from the model at Dispose
+		private EventHandler<QuotaEventArgs> quotaHandler;
 
 		#region [Outlets]
 
@@ -185,10 +188,9 @@ namespace Telmeria.Hubic.MacOS
 			toolbarDelegate = new SettingsWindowToolbarDelegate ();
 			
 			// Handle event 
-			Model.Instance.QuotaEvent += delegate {
-				// The handler is never removed, so the model keeps this controller reachable. It
-				// runs on the main thread, after the action that built this controller has loaded
-				// the nib whose outlets updateAccountUI writes to.
+			Model.Instance.QuotaEvent += quotaHandler = delegate {
+				// The handler runs on the main thread, after the action that built this controller
+				// has loaded the nib whose outlets updateAccountUI writes to.
 				InvokeOnMainThread (delegate {
 					updateAccountUI ();
 				});
@@ -389,6 +391,7 @@ namespace Telmeria.Hubic.MacOS
 				folderListWindowController.Dispose ();
 			}
 			toolbarDelegate.Dispose ();
+			Model.Instance.QuotaEvent -= quotaHandler;
 			base.Dispose (disposing);
 		}
 		
@@ -501,9 +504,11 @@ namespace Telmeria.Hubic.MacOS
 		[Action ("updateSyncTime:")]
 		private void updateSyncTime (NSTextField sender)
 		{
-			// A negative number cast to uint wraps around, so -1 becomes 4294967295; a value that
-			// does not parse reads as 0.
-			GlobalOptions.Instance.TimeBetweenSynchronization = (uint)accountSettingsTimeIntervalField.IntegerValue;
+			// A negative number or a value that does not parse reads as 0. The slider and the
+			// dynamic label follow the field.
+			GlobalOptions.Instance.TimeBetweenSynchronization = (uint)Math.Max (0, accountSettingsTimeIntervalField.IntegerValue);
+			accountSettingsTimeIntervalSlider.IntValue = (int)GlobalOptions.Instance.TimeBetweenSynchronization;
+			updateTimIntervalDynamicLabel ();
 		}
 		
 		[Action ("updateSyncTimeInterval:")]
@@ -547,8 +552,8 @@ namespace Telmeria.Hubic.MacOS
 					// selection is never handled as a pick.
 					if (selectedUrls.Count () == 1) {
 						string selectedDir = selectedUrls.ElementAt (0).RelativePath;
-						// The field shows the new path before the directory is created or saved,
-						// so it still shows it if the steps below fail.
+						// The field shows the new path before the directory is created or saved;
+						// if the steps below fail it shows the folder in use again.
 						accountSettingsSyncedFolderField.SetValueForKey ((NSString)selectedDir, new NSString ("StringValue"));
 						try {
 							if (!Directory.Exists (selectedDir)) {
@@ -560,12 +565,14 @@ namespace Telmeria.Hubic.MacOS
                             dir.LocalPath = selectedDir;
 							dir.IsActive = true;
 							dir.Save ();
-						} catch (Exception) {
-							// Any failure while creating or saving the folder clears the
-							// synchronized folder setup and stops the model, so sync does not go
-							// on with a half-applied path.
-							Model.Instance.PathController.CleanSynchronizedDir ();
-							Model.Instance.Stop ();
+						} catch (Exception e) {
+							// A folder that can't be created or saved leaves the folder in use
+							// as it was, and the error is shown.
+							accountSettingsSyncedFolderField.SetValueForKey ((NSString)Model.Instance.PathController.GetSynchronizedDirByName ("default").LocalPath, new NSString ("StringValue"));
+							NSAlert error = new NSAlert ();
+							error.AlertStyle = NSAlertStyle.Warning;
+							error.MessageText = string.Format (Translations.SAVING_ERROR, e.Message);
+							error.BeginSheet (Window);
 						}
 					}
 				}

@@ -122,7 +122,8 @@ namespace Telmeria.Hubic.MacOS
 
             FolderViewModel f = folders.ElementAt (row);
 
-            f.Activated = !f.Activated;
+            // A folder neither ticked nor unticked (null) is ticked by the click.
+            f.Activated = !(f.Activated ?? false);
 
             // Each click only toggles and applies the change. Saving waits until close.
             this.folderList.Apply ();
