@@ -134,6 +134,8 @@ namespace Hubic.Tests
                 Assert.Equal("12", s.Show("accountSettingsTimeIntervalSlider"));
                 s.Do("type accountSettingsTimeIntervalField -5");
                 Assert.Equal("0 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
+                s.Do("type accountSettingsTimeIntervalField 100000");
+                Assert.Equal("100000 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
                 s.Do("type accountSettingsTimeIntervalSlider 30");
                 Assert.Equal("30 minutes", s.Show("accountSettingsTimeIntervalDynamicLabel"));
                 s.Do("click advancedSettingsToolbarButton");

@@ -57,9 +57,10 @@ namespace Telmeria.Hubic.Sync.AI
             return running ? synchronizer.Status : new SynchronizationStatus();
         }
 
+        /// <summary>The interval in milliseconds, at most the longest period a Timer takes (about 49 days).</summary>
         private static long Period()
         {
-            return Math.Max(1u, GlobalOptions.Instance.TimeBetweenSynchronization) * 60000L;
+            return Math.Min(Math.Max(1u, GlobalOptions.Instance.TimeBetweenSynchronization) * 60000L, 4294967294L);
         }
 
         private void OptionsChanged(object sender, EventArgs e)
