@@ -58,10 +58,10 @@ namespace Hubic.Tests
         {
             List<EventArgs> events = new List<EventArgs>();
             ManualResetEvent done = new ManualResetEvent(false);
-            EventHandler<SynchonizationStatusEventArgs> onStatus = (s, e) =>
+            EventHandler<SynchronizationStatusEventArgs> onStatus = (s, e) =>
             {
                 lock (events) events.Add(e);
-                if (e.Status == SynchonizationStatusEventArgs.eStatus.Finished || e.Status == SynchonizationStatusEventArgs.eStatus.Unstarted)
+                if (e.Status == SynchronizationStatusEventArgs.eStatus.Finished || e.Status == SynchronizationStatusEventArgs.eStatus.Unstarted)
                     done.Set();
             };
             EventHandler<ConflictEventArgs> onConflict = (s, e) => { lock (events) events.Add(e); };
@@ -209,7 +209,7 @@ namespace Hubic.Tests
                 Local("big1.txt", "more than ten bytes");
                 Local("big2.txt", "more than ten bytes too");
                 List<EventArgs> events = Pass();
-                Assert.Single(events.OfType<SynchonizationStatusEventArgs>(), e => e.Status == SynchonizationStatusEventArgs.eStatus.QuotaExceeded);
+                Assert.Single(events.OfType<SynchronizationStatusEventArgs>(), e => e.Status == SynchronizationStatusEventArgs.eStatus.QuotaExceeded);
             }
             finally
             {
@@ -223,7 +223,7 @@ namespace Hubic.Tests
             SynchronizedDir dir = Model.Instance.PathController.GetSynchronizedDirByName("default");
             dir.LocalPath = Path.Combine(folder, "missing");
             dir.Save();
-            Assert.Equal(SynchonizationStatusEventArgs.eStatus.Unstarted, Pass().OfType<SynchonizationStatusEventArgs>().Single().Status);
+            Assert.Equal(SynchronizationStatusEventArgs.eStatus.Unstarted, Pass().OfType<SynchronizationStatusEventArgs>().Single().Status);
 
             dir.LocalPath = folder;
             dir.Save();

@@ -120,7 +120,7 @@ namespace Telmeria.Hubic.MacOS
 			// Listening events
 			Telmeria.Hubic.Sync.Model.Instance.WarnEvent += Model_WarnEvent;
 			Telmeria.Hubic.Sync.Model.Instance.ConflictEvent += Model_ConflictEvent;
-			Telmeria.Hubic.Sync.Model.Instance.SynchronizationStatusEvent += Model_SynchonizationStatusEvent;
+			Telmeria.Hubic.Sync.Model.Instance.SynchronizationStatusEvent += Model_SynchronizationStatusEvent;
 			
 			Telmeria.Hubic.Sync.Model.Instance.InitializationDoneEvent += Model_InitializationDoneEvent;
 			Telmeria.Hubic.Sync.Model.Instance.GreetingEvent += Instance_GreetingEvent;
@@ -259,7 +259,7 @@ namespace Telmeria.Hubic.MacOS
 		{
 			try
 			{
-				Telmeria.Hubic.Sync.Model.Instance.CurrentAccount.ResendActicationEmail();
+				Telmeria.Hubic.Sync.Model.Instance.CurrentAccount.ResendActivationEmail();
 				showInfoMessage(Translations.ACTIVATION_MAIL_RESENT);
 			}
 			catch (System.Exception ex)
@@ -750,19 +750,19 @@ namespace Telmeria.Hubic.MacOS
 			showNotification(e);
 		}
 		
-		private void Model_SynchonizationStatusEvent (object sender, SynchonizationStatusEventArgs e)
+		private void Model_SynchronizationStatusEvent (object sender, SynchronizationStatusEventArgs e)
 		{
 			switch (e.Status)
 			{
-			case SynchonizationStatusEventArgs.eStatus.Started:
+			case SynchronizationStatusEventArgs.eStatus.Started:
 				{
 					break;
 				}
 			// At the end of a sync run the overlays of the whole default folder are refreshed;
 			// failures before initialization are ignored.
-			case SynchonizationStatusEventArgs.eStatus.Unstarted:
-			case SynchonizationStatusEventArgs.eStatus.Finished:
-			case SynchonizationStatusEventArgs.eStatus.Stopped:
+			case SynchronizationStatusEventArgs.eStatus.Unstarted:
+			case SynchronizationStatusEventArgs.eStatus.Finished:
+			case SynchronizationStatusEventArgs.eStatus.Stopped:
 				{
 					try
 					{
@@ -776,17 +776,17 @@ namespace Telmeria.Hubic.MacOS
 					break;
 				}
 			// During sync only the item in progress is refreshed.
-			case SynchonizationStatusEventArgs.eStatus.UpdateProgression:
+			case SynchronizationStatusEventArgs.eStatus.UpdateProgression:
 				{
 					refreshIcon(e.Target.LocalPath);
 					break;
 				}
-			case SynchonizationStatusEventArgs.eStatus.DiskSpaceFailed:
+			case SynchronizationStatusEventArgs.eStatus.DiskSpaceFailed:
 				{
 					Model_WarnEvent(this, new WarnEventArgs(WarnEventArgs.eWarnLevel.Error, Translations.APP_NAME, string.Format(Translations.DISK_SPACE_NEEDED, Measure.GetHumanFriendlyValue(e.BytesNeeded), e.Target.LocalPath)));
 					break;
 				}
-			case SynchonizationStatusEventArgs.eStatus.QuotaExceeded:
+			case SynchronizationStatusEventArgs.eStatus.QuotaExceeded:
 				{
 					Model_WarnEvent(this, new WarnEventArgs(WarnEventArgs.eWarnLevel.Error, Translations.APP_NAME, Translations.QUOTA_EXCEEDED));
 					break;

@@ -351,7 +351,7 @@ namespace Telmeria.Hubic.MacOS
 			accountSettingsFoldersToSyncButton.SetValueForKey ((NSString)Translations.BTN_CHOOSE, new NSString ("Title"));
 			accountSettingsTimeIntervalLabel.SetValueForKey ((NSString)Translations.SYNCHRONIZATION_DELAY, new NSString ("StringValue"));
 			accountSettingsTimeIntervalUnitLabel.SetValueForKey ((NSString)Translations.MINUTES, new NSString ("StringValue"));
-			// Starts blank; updateTimIntervalDynamicLabel fills it from the saved interval when
+			// Starts blank; updateTimeIntervalDynamicLabel fills it from the saved interval when
 			// loadSettings runs.
 			accountSettingsTimeIntervalDynamicLabel.SetValueForKey ((NSString)string.Empty, new NSString ("StringValue"));
 			accountSettingsTimeIntervalTick1.SetValueForKey ((NSString)Translations.ACCOUNT_SETTINGS_TIME_INTERVAL_TICK1, new NSString ("StringValue"));
@@ -435,7 +435,7 @@ namespace Telmeria.Hubic.MacOS
                 // Update account ui.
 				updateAccountUI ();
 				// Update time interval dynamic value.
-				updateTimIntervalDynamicLabel ();
+				updateTimeIntervalDynamicLabel ();
 			}
 		}
 		
@@ -466,7 +466,7 @@ namespace Telmeria.Hubic.MacOS
 			}
 		}
 		
-		private void updateTimIntervalDynamicLabel ()
+		private void updateTimeIntervalDynamicLabel ()
 		{
 			// Guarded because the slider action can run after ReleaseDesignerOutlets has cleared
 			// the outlet.
@@ -508,7 +508,7 @@ namespace Telmeria.Hubic.MacOS
 			// dynamic label follow the field.
 			GlobalOptions.Instance.TimeBetweenSynchronization = (uint)Math.Max (0, accountSettingsTimeIntervalField.IntegerValue);
 			accountSettingsTimeIntervalSlider.IntValue = (int)GlobalOptions.Instance.TimeBetweenSynchronization;
-			updateTimIntervalDynamicLabel ();
+			updateTimeIntervalDynamicLabel ();
 		}
 		
 		[Action ("updateSyncTimeInterval:")]
@@ -517,7 +517,7 @@ namespace Telmeria.Hubic.MacOS
 			// The slider writes the option and refreshes only the dynamic label; the text field
 			// stays as it was until loadSettings runs again.
 			GlobalOptions.Instance.TimeBetweenSynchronization = (uint)sender.IntValue;
-			updateTimIntervalDynamicLabel ();
+			updateTimeIntervalDynamicLabel ();
 		}
 		
 		#endregion

@@ -2,7 +2,7 @@ namespace Telmeria.Hubic.Sync
 {
     public class Account
     {
-        public void ResendActicationEmail()
+        public void ResendActivationEmail()
         {
             Model.Instance.Client.ResendActivation();
         }

@@ -16,7 +16,7 @@ namespace Telmeria.Hubic.Sync
 
         public event EventHandler<WarnEventArgs> WarnEvent;
         public event EventHandler<ConflictEventArgs> ConflictEvent;
-        public event EventHandler<SynchonizationStatusEventArgs> SynchronizationStatusEvent;
+        public event EventHandler<SynchronizationStatusEventArgs> SynchronizationStatusEvent;
         public event EventHandler<InitializationDoneEventArgs> InitializationDoneEvent;
         public event EventHandler<GreetingEventArgs> GreetingEvent;
         public event EventHandler<QuotaEventArgs> QuotaEvent;
@@ -75,7 +75,7 @@ namespace Telmeria.Hubic.Sync
             ConflictEvent?.Invoke(this, e);
         }
 
-        public void RaiseSynchronizationStatus(SynchonizationStatusEventArgs e)
+        public void RaiseSynchronizationStatus(SynchronizationStatusEventArgs e)
         {
             SynchronizationStatusEvent?.Invoke(this, e);
         }

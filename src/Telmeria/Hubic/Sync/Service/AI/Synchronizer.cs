@@ -9,7 +9,7 @@ using Telmeria.Hubic.Sync.MacOSX;
 using Telmeria.Utility;
 using Telmeria.WS;
 using ConflictKind = Telmeria.Hubic.Sync.ConflictEventArgs.ConflictKind;
-using eStatus = Telmeria.Hubic.Sync.SynchonizationStatusEventArgs.eStatus;
+using eStatus = Telmeria.Hubic.Sync.SynchronizationStatusEventArgs.eStatus;
 
 namespace Telmeria.Hubic.Sync.Service.AI
 {
@@ -347,7 +347,7 @@ namespace Telmeria.Hubic.Sync.Service.AI
 
         private void Raise(eStatus status, SyncItem target = null, long bytesNeeded = 0)
         {
-            Model.Instance.RaiseSynchronizationStatus(new SynchonizationStatusEventArgs(status, target, bytesNeeded));
+            Model.Instance.RaiseSynchronizationStatus(new SynchronizationStatusEventArgs(status, target, bytesNeeded));
         }
     }
 }

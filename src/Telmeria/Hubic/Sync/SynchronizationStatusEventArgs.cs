@@ -2,7 +2,7 @@ using System;
 
 namespace Telmeria.Hubic.Sync
 {
-    public class SynchonizationStatusEventArgs : EventArgs
+    public class SynchronizationStatusEventArgs : EventArgs
     {
         public enum eStatus { Started, UpdateProgression, Finished, Stopped, Unstarted, DiskSpaceFailed, QuotaExceeded }
 
@@ -10,7 +10,7 @@ namespace Telmeria.Hubic.Sync
         public SyncItem Target { get; }
         public long BytesNeeded { get; }
 
-        public SynchonizationStatusEventArgs(eStatus status, SyncItem target = null, long bytesNeeded = 0)
+        public SynchronizationStatusEventArgs(eStatus status, SyncItem target = null, long bytesNeeded = 0)
         {
             Status = status;
             Target = target;
