@@ -12,7 +12,7 @@ namespace Telmeria.Hubic.MacOS
     {
         public AnimatedDockIcon()
         {
-            imagePaths = new string[] {
+            imageNames = new string[] {
                 "status_icon_synced1", 
                 "status_icon_synced2", 
                 "status_icon_synced3"

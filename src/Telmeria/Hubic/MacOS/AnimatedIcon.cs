@@ -14,7 +14,7 @@ namespace Telmeria.Hubic.MacOS
         /// </summary>
         private NSTimer animatedIconTimer;
         private int animatedIconCount;
-        protected string[] imagePaths;
+        protected string[] imageNames;
 
         public AnimatedIcon()
         {
@@ -40,7 +40,7 @@ namespace Telmeria.Hubic.MacOS
                         // The first frame is shown at once, and the count is set to 1 so the first
                         // tick shows frame 1. With three frames the sequence is 0, 1, 2, 0, 1, and
                         // so on.
-                        applyImage(NSImage.ImageNamed(this.formattedImageName(this.imagePaths[0])));
+                        applyImage(NSImage.ImageNamed(this.formattedImageName(this.imageNames[0])));
                         this.animatedIconCount = 1;
                     } catch (Exception) {
                     }
@@ -51,7 +51,7 @@ namespace Telmeria.Hubic.MacOS
                         // Each tick shows frame animatedIconCount, then advances it. A missing
                         // image is skipped and the previous frame stays visible.
                         try {
-                            NSImage i = NSImage.ImageNamed(this.formattedImageName(this.imagePaths[this.animatedIconCount++]));
+                            NSImage i = NSImage.ImageNamed(this.formattedImageName(this.imageNames[this.animatedIconCount++]));
                             if (i != null) {
                                 applyImage(i);     
                             }
@@ -60,7 +60,7 @@ namespace Telmeria.Hubic.MacOS
                             this.animatedIconCount = 0;
                         }
                         // If we reached the last image, starts from the beginning
-                        if (this.animatedIconCount >= this.imagePaths.Length) {
+                        if (this.animatedIconCount >= this.imageNames.Length) {
                             this.animatedIconCount = 0;
                         }
                     });

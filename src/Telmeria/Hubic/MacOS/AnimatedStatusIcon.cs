@@ -16,7 +16,7 @@ namespace Telmeria.Hubic.MacOS
 		{
             // These are the animation frames. The extension is appended later, so
             // "status_icon_synced1" becomes "status_icon_synced1.status.png".
-            this.imagePaths = new string[] { "status_icon_synced1", "status_icon_synced2", "status_icon_synced3" };
+            this.imageNames = new string[] { "status_icon_synced1", "status_icon_synced2", "status_icon_synced3" };
 
 			// Create the status launcher item
 			this.statusItem = NSStatusBar.SystemStatusBar.CreateStatusItem (30f);

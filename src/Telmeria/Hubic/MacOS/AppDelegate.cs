@@ -502,12 +502,12 @@ namespace Telmeria.Hubic.MacOS
 					transport.Close();
 				}
 			}
-			catch (System.Net.Sockets.SocketException sex)
+			catch (System.Net.Sockets.SocketException socketException)
 			{
 				// This error code is treated as nothing listening on the port, so the extension is
 				// reloaded without relaunching the helper app. The 30 second throttle limits
 				// retries.
-				if (sex.ErrorCode == 10061)
+				if (socketException.ErrorCode == 10061)
 				{
 					// Can not connect to the server : unloaded
 					InvokeOnMainThread(delegate
@@ -519,7 +519,7 @@ namespace Telmeria.Hubic.MacOS
 				else
 				{
 					// Other socket exception
-					Log.Main.Warn("Can not refresh icon at " + path + ": "+sex.StackTrace);
+					Log.Main.Warn("Can not refresh icon at " + path + ": "+socketException.StackTrace);
 				}
 			}
 			catch (System.Exception ex)
@@ -558,8 +558,7 @@ namespace Telmeria.Hubic.MacOS
 		/// </summary>
 		private string RandomString(int size)
 		{
-			StringBuilder ls = new StringBuilder();
-			char c;
+			StringBuilder builder = new StringBuilder();
 			byte[] buffer = new byte[1];
 			for (int i = 0; i < size; ++i)
 			{
@@ -568,10 +567,9 @@ namespace Telmeria.Hubic.MacOS
 					random.GetBytes(buffer);
 				}
 				while (buffer[0] >= 234);
-				c = Convert.ToChar(buffer[0] % 26 + 65);
-				ls.Append(c);
+				builder.Append(Convert.ToChar(buffer[0] % 26 + 65));
 			}
-			return ls.ToString();
+			return builder.ToString();
 		}
 		
 		#region Events

@@ -62,30 +62,30 @@ namespace Telmeria.Hubic.MacOS
 		
 		public string getOverlayPathForFile (string absolutePath)
 		{
-            string image_path = "";
+            string imagePath = "";
 
             HubiCFileStatus status = this.getFileStatus(absolutePath);
             switch (status.SyncStatus)
             {
                 case HubiCFileSyncStatus.UNSYNCHRONIZED:
-                    image_path = NSBundle.MainBundle.PathForResource("finder_unsync", "ico");
+                    imagePath = NSBundle.MainBundle.PathForResource("finder_unsync", "ico");
                     break;
                 case HubiCFileSyncStatus.SYNCHRONIZED:
                     if (status.IsPublished)
                     {
-                        image_path = NSBundle.MainBundle.PathForResource("finder_published", "ico");
+                        imagePath = NSBundle.MainBundle.PathForResource("finder_published", "ico");
                     }
                     else
                     {
-                        image_path = NSBundle.MainBundle.PathForResource("finder_sync", "ico");
+                        imagePath = NSBundle.MainBundle.PathForResource("finder_sync", "ico");
                     }
                     break;
                 default:
-                    image_path = "";
+                    imagePath = "";
                     break;
             }
 
-            return image_path;
+            return imagePath;
 		}
 		
 		public string getSynchronizedFolder ()

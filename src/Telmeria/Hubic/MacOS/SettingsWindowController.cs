@@ -423,11 +423,11 @@ namespace Telmeria.Hubic.MacOS
 				// Syncing folder.
 				accountSettingsSyncedFolderField.SetValueForKey ((NSString)Model.Instance.PathController.GetSynchronizedDirByName ("default").LocalPath, new NSString ("StringValue"));
 				// Sync time.
-				NSNumber n_sync_time = new NSNumber (GlobalOptions.Instance.TimeBetweenSynchronization);
+				NSNumber syncTime = new NSNumber (GlobalOptions.Instance.TimeBetweenSynchronization);
 				// The interval goes through an NSNumber so the field text and the slider position
 				// come from one value; for example, 15 shows as "15" and moves the slider to 15.
-				accountSettingsTimeIntervalField.SetValueForKey ((NSString)n_sync_time.StringValue, new NSString ("StringValue"));
-				accountSettingsTimeIntervalSlider.IntValue = n_sync_time.IntValue;
+				accountSettingsTimeIntervalField.SetValueForKey ((NSString)syncTime.StringValue, new NSString ("StringValue"));
+				accountSettingsTimeIntervalSlider.IntValue = syncTime.IntValue;
 				// Update error report.
 				advancedSettingsSendReportsButton.State = GlobalOptions.Instance.AllowBugReporting ? NSCellStateValue.On : NSCellStateValue.Off;
                 // Update notifications.

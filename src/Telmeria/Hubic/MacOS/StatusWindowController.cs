@@ -257,24 +257,24 @@ namespace Telmeria.Hubic.MacOS
             }
             // Byte ratios are scaled to 0..100000 so that the bar has fine resolution. For
             // example, 250 MB of 1000 MB gives a value of 25000.
-            int ProgressBar_HighReference = 100000;
+            int progressBarHighReference = 100000;
 
             // downloads
             string totalDownloadBytes = Measure.GetHumanFriendlyValue(status.TotalBytesToDownload);
             string downloadedBytes = Measure.GetHumanFriendlyValue(status.BytesDownloaded);
             downloadDetailsLabel.SetValueForKey((NSString)(string.Format(Translations.DOWNLOAD_PROGRESS, downloadedBytes, totalDownloadBytes, status.CompletedDownloads, status.TotalDownloads)), new NSString("StringValue"));
             downloadLevel.MinValue = 0;
-            downloadLevel.MaxValue = ProgressBar_HighReference;
+            downloadLevel.MaxValue = progressBarHighReference;
             // A zero total would divide to NaN, so the bar is pinned to 0 instead.
-            downloadLevel.DoubleValue = (status.TotalBytesToDownload == 0) ? 0 : (double)status.BytesDownloaded / (double)status.TotalBytesToDownload * ProgressBar_HighReference;
+            downloadLevel.DoubleValue = (status.TotalBytesToDownload == 0) ? 0 : (double)status.BytesDownloaded / (double)status.TotalBytesToDownload * progressBarHighReference;
 
             // uploads
             string totalUploadBytes = Measure.GetHumanFriendlyValue(status.TotalBytesToUpload);
             string uploadedBytes = Measure.GetHumanFriendlyValue(status.BytesUploaded);
             uploadDetailsLabel.SetValueForKey((NSString)(string.Format(Translations.UPLOAD_PROGRESS, uploadedBytes, totalUploadBytes, status.CompletedUploads, status.TotalUploads)), new NSString("StringValue"));
             uploadLevel.MinValue = 0;
-            uploadLevel.MaxValue = ProgressBar_HighReference;
-            uploadLevel.DoubleValue = (status.TotalBytesToUpload == 0) ? 0 : (double)status.BytesUploaded / (double)status.TotalBytesToUpload * ProgressBar_HighReference;
+            uploadLevel.MaxValue = progressBarHighReference;
+            uploadLevel.DoubleValue = (status.TotalBytesToUpload == 0) ? 0 : (double)status.BytesUploaded / (double)status.TotalBytesToUpload * progressBarHighReference;
 
             // miscellaneous
             int totalMiscellaneousUnits = status.TotalMiscOperations;
