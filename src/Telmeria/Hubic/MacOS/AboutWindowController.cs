@@ -101,7 +101,7 @@ namespace Telmeria.Hubic.MacOS
             aboutVersionLabel.SetValueForKey((NSString)versionLabel, new NSString("StringValue"));
             
             // copyright
-            aboutCopyrightLabel.SetValueForKey((NSString)NSBundle.MainBundle.InfoDictionary.ValueForKey(new NSString("NSHumanReadableCopyright")), new NSString("StringValue"));
+            aboutCopyrightLabel.SetValueForKey(NSBundle.MainBundle.InfoDictionary.ValueForKey(new NSString("NSHumanReadableCopyright")), new NSString("StringValue"));
 
             // terms and contitions
             NSMutableAttributedString tacConfig = SystemSettings.setHyperlinkInTextfield(Translations.TERMS_AND_CONDITIONS, Translations.TERMS_AND_CONDITIONS_URL, aboutLegalMentionsLabel);
@@ -109,7 +109,7 @@ namespace Telmeria.Hubic.MacOS
             parStyle.Alignment = NSTextAlignment.Center;
             // Centring is applied over the whole attributed text. The style is disposed after use
             // because AddAttribute has already been given it.
-            tacConfig.AddAttribute(NSAttributedString.ParagraphStyleAttributeName, (NSObject)parStyle, new NSRange(0, tacConfig.Length));
+            tacConfig.AddAttribute(NSAttributedString.ParagraphStyleAttributeName, parStyle, new NSRange(0, tacConfig.Length));
             parStyle.Dispose();
             
             //display copyright & licences

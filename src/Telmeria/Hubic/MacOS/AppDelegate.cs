@@ -462,7 +462,7 @@ namespace Telmeria.Hubic.MacOS
 			{
 				if (launchApp)
 					// The app isn't running, launch it
-					NSWorkspace.SharedWorkspace.OpenFile((string)NSBundle.MainBundle.BundlePath + "/Contents/hubiC-Finder.app");
+					NSWorkspace.SharedWorkspace.OpenFile(NSBundle.MainBundle.BundlePath + "/Contents/hubiC-Finder.app");
 				// Recorded only after a successful open, so a failed launch does not start the 30
 				// second throttle.
 				finderPluginLaunchDate = new NSDate();

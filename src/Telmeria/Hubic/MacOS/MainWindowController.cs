@@ -614,7 +614,7 @@ namespace Telmeria.Hubic.MacOS
         /// widget change inside it goes through InvokeOnMainThread, because AppKit views may only
         /// be touched on the main thread.
         /// </summary>
-        private void login (NSString email, NSString password, bool fromAccountCreationProcess) {
+        private void login (string email, string password, bool fromAccountCreationProcess) {
             Thread t = new Thread(() => {
                 using (NSAutoreleasePool p = new NSAutoreleasePool()) {
                     // When Login reports failure, it shows the reason through LoginEvent rather
@@ -819,7 +819,7 @@ namespace Telmeria.Hubic.MacOS
                 return;
             }
 
-            login((NSString)emailStr, (NSString)passwordStr, false);
+            login(emailStr, passwordStr, false);
         }
 
         [Action("authenticateBack:")]
@@ -1008,7 +1008,7 @@ namespace Telmeria.Hubic.MacOS
                         Model.Instance.AccountHandler.CreateAccount(emailStr, firstNameStr, lastNameStr, passwordStr, countries[countryStr], CultureInfo.CurrentCulture);
                         // This passes true so that, once signed in, the account-created page is
                         // shown before the folder step.
-                        login((NSString)emailStr, (NSString)passwordStr, true);
+                        login(emailStr, passwordStr, true);
                     } catch (Telmeria.WS.WebServiceException wse) {
                         string cause;
                         switch (wse.Status) {

@@ -266,7 +266,7 @@ namespace Telmeria.Hubic.MacOS
             downloadLevel.MinValue = 0;
             downloadLevel.MaxValue = progressBarHighReference;
             // A zero total would divide to NaN, so the bar is pinned to 0 instead.
-            downloadLevel.DoubleValue = (status.TotalBytesToDownload == 0) ? 0 : (double)status.BytesDownloaded / (double)status.TotalBytesToDownload * progressBarHighReference;
+            downloadLevel.DoubleValue = (status.TotalBytesToDownload == 0) ? 0 : (double)status.BytesDownloaded / status.TotalBytesToDownload * progressBarHighReference;
 
             // uploads
             string totalUploadBytes = Measure.GetHumanFriendlyValue(status.TotalBytesToUpload);
@@ -274,7 +274,7 @@ namespace Telmeria.Hubic.MacOS
             uploadDetailsLabel.SetValueForKey((NSString)(string.Format(Translations.UPLOAD_PROGRESS, uploadedBytes, totalUploadBytes, status.CompletedUploads, status.TotalUploads)), new NSString("StringValue"));
             uploadLevel.MinValue = 0;
             uploadLevel.MaxValue = progressBarHighReference;
-            uploadLevel.DoubleValue = (status.TotalBytesToUpload == 0) ? 0 : (double)status.BytesUploaded / (double)status.TotalBytesToUpload * progressBarHighReference;
+            uploadLevel.DoubleValue = (status.TotalBytesToUpload == 0) ? 0 : (double)status.BytesUploaded / status.TotalBytesToUpload * progressBarHighReference;
 
             // miscellaneous
             int totalMiscellaneousUnits = status.TotalMiscOperations;

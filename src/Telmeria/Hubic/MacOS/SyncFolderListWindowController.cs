@@ -104,8 +104,7 @@ namespace Telmeria.Hubic.MacOS
             if (this.folderList.HasChanged) {
                 this.folderList.Save();
                 Model.Instance.ApiProxy.QueueEverything(5000);
-                ((NSDistributedNotificationCenter)NSDistributedNotificationCenter.DefaultCenter).PostNotificationName("synchronizedFolderListChangedNotification",
-                                                                                     NSBundle.MainBundle.BundleIdentifier);
+                NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("synchronizedFolderListChangedNotification", NSBundle.MainBundle.BundleIdentifier);
             }
           
             // Ending the sheet does not hide its window, so the window is also ordered out.
