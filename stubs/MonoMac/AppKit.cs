@@ -261,6 +261,8 @@ namespace MonoMac.AppKit
 
     public enum NSAlertStyle { Warning, Informational, Critical }
 
+    public enum NSAlertButtonReturn { First = 1000 }
+
     public class NSAlert : NSObject
     {
         internal static NSAlert Current;
@@ -296,7 +298,7 @@ namespace MonoMac.AppKit
             foreach (var b in buttons)
                 b.State = b == clicked ? NSCellStateValue.On : NSCellStateValue.Off;
             Current = null;
-            done?.Invoke(1000 + index);
+            done?.Invoke((int)NSAlertButtonReturn.First + index);
         }
     }
 

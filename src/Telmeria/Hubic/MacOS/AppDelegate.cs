@@ -504,10 +504,10 @@ namespace Telmeria.Hubic.MacOS
 			}
 			catch (System.Net.Sockets.SocketException socketException)
 			{
-				// This error code is treated as nothing listening on the port, so the extension is
-				// reloaded without relaunching the helper app. The 30 second throttle limits
+				// A refused connection is treated as nothing listening on the port, so the extension
+				// is reloaded without relaunching the helper app. The 30 second throttle limits
 				// retries.
-				if (socketException.ErrorCode == 10061)
+				if (socketException.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused)
 				{
 					// Can not connect to the server : unloaded
 					InvokeOnMainThread(delegate
@@ -581,19 +581,17 @@ namespace Telmeria.Hubic.MacOS
 		{
 			InvokeOnMainThread(delegate
 			{
-				NSNumber boolTrue = new NSNumber(true);
-				NSNumber boolFalse = new NSNumber(false);
 				if (e.Account == QuotaEventArgs.AccountType.Unlimited)
 				{
 					usedSpaceDockMenuItem.SetValueForKey((NSString)Translations.QUOTA_UNLIMITED, new NSString("Title"));
 					// Disable quota increase button
-					upgradeMenuItem.SetValueForKey(boolFalse, new NSString("Enabled"));
+					upgradeMenuItem.SetValueForKey(new NSNumber(false), new NSString("Enabled"));
 				}
 				else
 				{
 					usedSpaceDockMenuItem.SetValueForKey(new NSString(string.Format(Translations.QUOTA_USED, Measure.GetHumanFriendlyValue(e.Used), Measure.GetHumanFriendlyValue(e.Total))), new NSString("Title"));
 					// Enable quota increase button
-					upgradeMenuItem.SetValueForKey(boolTrue, new NSString("Enabled"));
+					upgradeMenuItem.SetValueForKey(new NSNumber(true), new NSString("Enabled"));
 				}
 			});
 		}
@@ -933,7 +931,7 @@ namespace Telmeria.Hubic.MacOS
 		#region Dock menu only
 		/// <summary>
 		/// Quits at once when logged out. When logged in it asks first, and only the first button
-		/// ("Yes", reported as 1000) terminates.
+		/// ("Yes") terminates.
 		/// </summary>
 		[Action ("quit:")]
 		private void quit (NSMenuItem sender)
@@ -951,7 +949,7 @@ namespace Telmeria.Hubic.MacOS
 			// A null window shows the alert as a standalone modal panel instead of a sheet.
 			alert.BeginSheetForResponse (null, delegate(int obj)
 			{
-				if (obj == 1000)
+				if (obj == (int)NSAlertButtonReturn.First)
 				{
 					NSApplication.SharedApplication.Terminate(sender);
 				}

@@ -23,7 +23,7 @@ namespace Telmeria.Hubic.MacOS
         {
             Stop();
             NSThread.Start (() => {
-	            using (var nsap = new NSAutoreleasePool()) {
+	            using (new NSAutoreleasePool()) {
 		            try
 		            {
                         Log.Main.Info("Creating the server...");

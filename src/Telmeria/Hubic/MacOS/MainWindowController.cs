@@ -766,17 +766,15 @@ namespace Telmeria.Hubic.MacOS
         /* Step 1:  Choose if the user has an account or not */
         [Action("introNoAccountSelected:")]
         private void introNoAccountSelected (NSButton sender) {
-            // State 0 is Off. The two intro buttons are kept mutually exclusive by hand, each
-            // clearing the other when selected.
-            NSNumber stateNumber = new NSNumber (0);
-            introExistingAccountButton.SetValueForKey (stateNumber, new NSString ("State"));
+            // The two intro buttons are kept mutually exclusive by hand, each clearing the other
+            // when selected.
+            introExistingAccountButton.State = NSCellStateValue.Off;
             introUpdateUI ();
         }
 
         [Action("introExistingAccountSelected:")]
         private void introExistingAccountSelected (NSButton sender) {
-            NSNumber stateNumber = new NSNumber (0);
-            introNoAccountButton.SetValueForKey (stateNumber, new NSString ("State"));
+            introNoAccountButton.State = NSCellStateValue.Off;
 			introUpdateUI ();
         }
         

@@ -92,8 +92,7 @@ namespace Telmeria.Hubic.MacOS
 
         public override NSDictionary RegistrationDictionaryForGrowl() {
             string plistPath = NSBundle.MainBundle.PathForResource("GrowlRegistrationTicket", "plist");
-            NSDictionary dict = NSDictionary.FromFile(plistPath);
-            return dict;
+            return NSDictionary.FromFile(plistPath);
         }
         public override string ApplicationNameForGrowl ()
         {

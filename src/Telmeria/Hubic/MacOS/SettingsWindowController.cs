@@ -598,8 +598,8 @@ namespace Telmeria.Hubic.MacOS
 			// Reuses the alert made in Initialize, so style and message are set again before each
 			// showing.
 			alert.BeginSheetForResponse (Window, obj => {
-				// 1000 is the return code for the first button added, which is Yes.
-				if (obj == 1000) {
+				// The first button added is Yes.
+				if (obj == (int)NSAlertButtonReturn.First) {
 					GlobalOptions.Instance.LoadDefaultValues ();
 					// Reloads every control from the reset options; without this the UI would keep
 					// showing the old values.
