@@ -103,7 +103,7 @@ namespace Telmeria.Hubic.MacOS
             // copyright
             aboutCopyrightLabel.SetValueForKey(NSBundle.MainBundle.InfoDictionary.ValueForKey(new NSString("NSHumanReadableCopyright")), new NSString("StringValue"));
 
-            // terms and contitions
+            // terms and conditions
             NSMutableAttributedString tacConfig = SystemSettings.setHyperlinkInTextfield(Translations.TERMS_AND_CONDITIONS, Translations.TERMS_AND_CONDITIONS_URL, aboutLegalMentionsLabel);
             NSMutableParagraphStyle parStyle = new NSMutableParagraphStyle();
             parStyle.Alignment = NSTextAlignment.Center;
@@ -127,7 +127,7 @@ namespace Telmeria.Hubic.MacOS
             }
             catch(Exception)
             {
-                growlCopyright = string.Empty;
+                copyrightMessage = string.Empty;
             }
             try
             {

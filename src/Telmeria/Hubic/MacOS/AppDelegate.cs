@@ -697,7 +697,7 @@ namespace Telmeria.Hubic.MacOS
 				break;
 			case Telmeria.Hubic.Sync.AI.Publication.PublicationEventKind.AccountNotActivated:
 				level = WarnEventArgs.eWarnLevel.Warning;
-				message = String.Format(Translations.ACCOUNT_NOT_ACTIVATED);
+				message = Translations.ACCOUNT_NOT_ACTIVATED;
 				// This context lets the notification offer ResendActivationMail.
 				context = "ResendActivationMail";
 				break;

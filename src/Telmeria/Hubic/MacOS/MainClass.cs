@@ -1,8 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.Timers;
-using System.Security.Authentication;
-using System.Security.Principal;
 
 
 namespace Telmeria.Hubic.MacOS

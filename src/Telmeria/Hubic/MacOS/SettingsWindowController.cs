@@ -527,13 +527,13 @@ namespace Telmeria.Hubic.MacOS
 		[Action ("showOrHideBubbles:")]
 		private void showOrHideBubbles (NSButton sender)
 		{
-			GlobalOptions.Instance.DisplayBalloons = advancedSettingsNotificationsButton.State == NSCellStateValue.On ? true : false;
+			GlobalOptions.Instance.DisplayBalloons = advancedSettingsNotificationsButton.State == NSCellStateValue.On;
 		}
 		
 		[Action ("authorizeSendReports:")]
 		private void authorizeSendReports (NSButton sender)
 		{
-			GlobalOptions.Instance.AllowBugReporting = advancedSettingsSendReportsButton.State == NSCellStateValue.On ? true : false;
+			GlobalOptions.Instance.AllowBugReporting = advancedSettingsSendReportsButton.State == NSCellStateValue.On;
 		}
 		
 		#endregion

@@ -1,8 +1,6 @@
 using MonoMac.Foundation;
 using MonoMac.AppKit;
 using Telmeria.Hubic.Sync;
-using Telmeria.Hubic.Sync.Service.AI;
-using System.Security.Cryptography;
 
 namespace Telmeria.Hubic.MacOS
 {

@@ -4,7 +4,6 @@ using MonoMac.Foundation;
 using MonoMac.AppKit;
 using Telmeria.Hubic.Sync.AI;
 using Telmeria.Hubic.Sync;
-using System.Security.Cryptography;
 using Telmeria.Hubic.Sync.Miscellaneous;
 
 namespace Telmeria.Hubic.MacOS
